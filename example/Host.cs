@@ -7,7 +7,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.Loader;
-using System.Text.RegularExpressions;
 using BepInEx;
 using Elralix.Admin;
 using UnityEngine;
@@ -93,7 +92,8 @@ public sealed class Host
             return;
         Console.WriteLine("> " + line);
         // Words, where a "double-quoted part" such as a name with spaces is one word.
-        string[] w = Regex.Matches(line, "\"([^\"]*)\"|\\S+").Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Value).ToArray();
+        AdminCommand words = AdminCommand.Parse(line);
+        string[] w = words.Args.Prepend(words.Verb).ToArray();
         string Rest(int from) => string.Join(" ", w.Skip(from).Select(word => word.Contains(' ') ? $"\"{word}\"" : word));
         switch (w[0])
         {
