@@ -148,6 +148,10 @@ public sealed class Host
                 for (int i = 5; i < w.Length; i++)
                     ward.Set("pu_id" + (i - 5), PlayerId(w[i]));
                 break;
+            case "lift":
+                foreach (ZDO zdo in Near(Spot(w, 1)).Where(z => z.GetPrefab() != PlayerPrefab))
+                    zdo.SetPosition(Spot(w, 1, true));
+                break;
             case "remove":
                 foreach (ZDO zdo in Near(Spot(w, 1)).Where(z => z.GetPrefab() != PlayerPrefab).ToList())
                     ZDOMan.instance.DestroyZDO(zdo);
@@ -170,6 +174,15 @@ public sealed class Host
             case "wait":
                 for (int i = int.Parse(w[1], Inv); i > 0; i--)
                     Frame();
+                break;
+            case "world":
+                // Back at the menu for a frame, then another world hosted in the same game process.
+                ZNet.instance = null;
+                _update.Invoke(_plugin, null);
+                _players.Clear();
+                ZNet.instance = new ZNet(w[1]);
+                ZDOMan.instance = new ZDOMan();
+                RandEventSystem.instance.ResetRandomEvent();
                 break;
             case "restart":
                 Start();

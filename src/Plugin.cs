@@ -86,6 +86,9 @@ namespace RaidCall
             // Runs every frame, before the enabled and server checks.
             Elralix.Admin.AdminChannel.Tick();
 
+            // Back at the menu: the next world hosted in this process runs its own setup.
+            if (ZNet.instance == null)
+                Started = false;
             if (!Enabled.Value || ZNet.instance == null || !ZNet.instance.IsServer())
                 return;
             // Every game singleton and the generated locations must exist before setup, since

@@ -108,6 +108,11 @@ namespace RaidCall
             ZDO sign = null;
             AttemptState state = ActiveFile.State;
             string where = "по команде";
+            // An attempt of a world hosted earlier in this process is not carried into this one.
+            _state = null;
+            _sign = ZDOID.None;
+            _emptySince = -1;
+            _lastShown = -1;
 
             // When ActiveFile holds no state of its own, the state is read from the sign that
             // ActiveFile points to.

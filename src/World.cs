@@ -76,7 +76,7 @@ namespace RaidCall
 
         public static float DistanceXZ(Vector3 a, Vector3 b) => Utils.DistanceXZ(a, b);
 
-        private static List<ZDO> Near(Vector3 pos, float radius, HashSet<int> prefabs)
+        private static List<ZDO> Near(Vector3 pos, float radius, HashSet<int> prefabs, bool xz = false)
         {
             Found.Clear();
 
@@ -85,8 +85,8 @@ namespace RaidCall
             int sector = Mathf.CeilToInt(radius / 64f);
 
             ZDOMan.instance.FindSectorObjects(ZoneSystem.GetZone(pos), new SimulationDistance(sector, 0, true), Found, null);
-            // The zone search is coarse. The exact 3D distance filter is applied here.
-            return Found.Where(z => prefabs.Contains(z.GetPrefab()) && Vector3.Distance(z.GetPosition(), pos) <= radius).ToList();
+            // The zone search is coarse. The exact distance filter is applied here, 3D unless xz.
+            return Found.Where(z => prefabs.Contains(z.GetPrefab()) && (xz ? DistanceXZ(z.GetPosition(), pos) : Vector3.Distance(z.GetPosition(), pos)) <= radius).ToList();
         }
 
         /// <summary>Таблички в радиусе.</summary>
@@ -119,7 +119,7 @@ namespace RaidCall
             float maxRadius = WardRadius.Count > 0 ? WardRadius.Values.Max() : 32f;
 
             var list = new List<WardInfo>();
-            foreach (ZDO z in Near(pos, maxRadius, new HashSet<int>(WardRadius.Keys)))
+            foreach (ZDO z in Near(pos, maxRadius, new HashSet<int>(WardRadius.Keys), true))
             {
                 var permitted = new List<long>();
                 int count = z.GetInt(ZDOVars.s_permitted, 0);

@@ -64,6 +64,7 @@ namespace RaidCall.Tests
         [InlineData("event army_eikthyr 500 500\n" + Server.Call, "Сейчас идёт другой набег")]
         [InlineData(Server.Call + "\nconsole server raid stop\nwait 840\nstand 11 10 TrophyNeck\nsign Alice 10 10 набег", "Место отдыхает ещё 1 мин")]
         [InlineData("ward Bob 20 10 on\n" + Server.Call, "Чужой вард: здесь звать нельзя")]
+        [InlineData("ward Bob 20 10 on\nlift 20 10 40\n" + Server.Call, "Чужой вард: здесь звать нельзя")]
         [InlineData("biome Swamp\n" + Server.Call, "Эти враги сюда не приходят")]
         public void Refusal_IsWrittenOnTheSign_AndTheTrophyStays(string scenario, string refusal)
         {
@@ -141,6 +142,7 @@ namespace RaidCall.Tests
         [InlineData(Server.Call + "\nwait 65", "restart\nwait 1", "идёт: 6 из 30 с; участники 2")]
         [InlineData(Server.Call + "\nwait 65", "end\nrestart\nwait 1", "свободно: попытки нет")]
         [InlineData("console Alice raid start army_eikthyr\nwait 20", "restart\nwait 1", "отсчёт: до начала 60 с")]
+        [InlineData("console Alice raid start army_eikthyr\nwait 20", "world other\njoin Alice 1001 0 0\nwait 1", "свободно: попытки нет")]
         public void Restart_RestoresTheAttempt(string before, string restart, string status)
         {
             using var server = new Server(scenario: Server.World + "\n" + before);
