@@ -43,7 +43,7 @@ namespace RaidCall
 
             // Cooldown, wards and biome are checked at the stand when one is found, otherwise at
             // the sign.
-            var pos2 = stand != null ? stand.GetPosition() : pos;
+            var place = stand != null ? stand.GetPosition() : pos;
             long caller = World.CallerOf(sign, players);
             var facts = new CallFacts
             {
@@ -52,10 +52,10 @@ namespace RaidCall
                 EventAvailable = template != null,
                 Busy = RaidRun.Busy,
                 Now = World.Now,
-                LastDoneAt = LastDoneNear(pos2),
+                LastDoneAt = LastDoneNear(place),
                 CooldownSeconds = Plugin.CooldownMinutes.Value * 60.0,
-                ForeignWard = WardRules.IsForeign(caller, World.WardsAround(pos2)),
-                BiomeFits = template != null && CallRules.BiomeFits(World.BiomeAt(pos2), World.SpawnBiomes(template)),
+                ForeignWard = WardRules.IsForeign(caller, World.WardsAround(place)),
+                BiomeFits = template != null && CallRules.BiomeFits(World.BiomeAt(place), World.SpawnBiomes(template)),
             };
 
             var refusal = CallRules.Check(facts);
@@ -69,7 +69,7 @@ namespace RaidCall
                 // The refusal text replaces the keyword, so the sign stops matching until someone
                 // writes the keyword again.
                 World.SetSignText(sign, Texts.RefusalText(refusal, CallRules.CooldownLeft(facts)));
-                Plugin.Log.LogInfo($"Зов набега: отказ {refusal} у {pos2}, игрок {caller}, трофей «{trophy}».");
+                Plugin.Log.LogInfo($"Зов набега: отказ {refusal} у {place}, игрок {caller}, трофей «{trophy}».");
                 return;
             }
 
@@ -80,7 +80,7 @@ namespace RaidCall
                 Tier = entry.Tier,
                 Trophy = trophy,
                 Caller = caller,
-                PosX = pos2.x, PosY = pos2.y, PosZ = pos2.z,
+                PosX = place.x, PosY = place.y, PosZ = place.z,
                 CountdownAt = World.Now,
             };
             RaidRun.Begin(sign, state);
