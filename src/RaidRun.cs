@@ -131,9 +131,9 @@ namespace RaidCall
                 return;
             }
             // Tier must stay in 1..8 because Rewards indexes RewardPool and RewardCount by it.
-            if (state.Tier < 1 || state.Tier > 8)
+            if (state.Tier < 1 || state.Tier > RaidTable.MaxTier)
             {
-                Plugin.Log.LogWarning($"Зов набега: у попытки {where} уровень {state.Tier} вне 1..{8} — забыта.");
+                Plugin.Log.LogWarning($"Зов набега: у попытки {where} уровень {state.Tier} вне 1..{RaidTable.MaxTier} — забыта.");
                 ActiveFile.Set(ZDOID.None);
                 return;
             }

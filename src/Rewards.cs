@@ -21,9 +21,9 @@ namespace RaidCall
         public static bool Give(ZDOID sign, AttemptState state, long playerId)
         {
             // Checked again here because Tier indexes the per-tier config arrays.
-            if (state.Tier < 1 || state.Tier > 8)
+            if (state.Tier < 1 || state.Tier > RaidTable.MaxTier)
             {
-                Plugin.Log.LogWarning($"Зов набега: награда игроку {playerId} не выдана — уровень {state.Tier} вне 1..{8}.");
+                Plugin.Log.LogWarning($"Зов набега: награда игроку {playerId} не выдана — уровень {state.Tier} вне 1..{RaidTable.MaxTier}.");
                 return false;
             }
 
